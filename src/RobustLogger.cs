@@ -3,7 +3,8 @@
  * writer thread. Log builds each complete line, including a snapshot of game state, and enqueues
  * it under _lock. The writer drains the queue in batches, rotates the file when it is oversized,
  * and writes each batch in one append. Initialize must run first to set the path and start the
- * writer; until then, lines only accumulate in the queue.
+ * writer; until then, lines only accumulate in the queue. Stop, run when the game quits, lets the
+ * writer drain the queue and end.
  */
 using System;
 using System.IO;
@@ -19,8 +20,8 @@ namespace AudioBreakRecorder
         private static readonly Queue<string> _logQueue = new Queue<string>();
         private static readonly object _lock = new object();
         /// <summary>
-        /// This is the writer's loop condition, and it is volatile so the background thread sees a
-        /// change without taking the lock.
+        /// The writer ends once this is false and the queue is empty, and it is volatile so the
+        /// background thread sees a change without taking the lock.
         /// </summary>
         private static volatile bool _running = true;
         /// <summary>
@@ -50,6 +51,14 @@ namespace AudioBreakRecorder
                 Name = $"RobustLogger-{Path.GetFileNameWithoutExtension(logFilePath)}"
             };
             _writerThread.Start();
+            UnityEngine.Application.quitting += Stop;
+        }
+
+        public static void Stop()
+        {
+            _running = false;
+            lock (_lock) Monitor.Pulse(_lock);
+            _writerThread.Join();
         }
 
         public static void Log(string type, string message, Dictionary<string, string> customMetadata = null)
@@ -162,7 +171,7 @@ namespace AudioBreakRecorder
         private static void ProcessQueue()
         {
             List<string> batch = new List<string>();
-            while (_running)
+            while (true)
             {
                 lock (_lock)
                 {
