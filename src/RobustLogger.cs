@@ -197,7 +197,7 @@ namespace AudioBreakRecorder
                     try
                     {
                         RotateIfNeeded();
-                        string combined = string.Join("", batch.ToArray());
+                        string combined = string.Join("", batch);
                         // If rotation or the append throws, the batch is still cleared below, so
                         // those lines are lost rather than retried.
                         File.AppendAllText(_logPath, combined);

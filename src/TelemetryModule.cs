@@ -114,7 +114,7 @@ namespace AudioBreakRecorder
                     if (!_reportedSpamThisFrame.Contains(soundDef))
                     {
                         _reportedSpamThisFrame.Add(soundDef);
-                        var spamMeta = new System.Collections.Generic.Dictionary<string, string> {
+                        var spamMeta = new Dictionary<string, string> {
                             { "sound_def", soundDef.defName },
                             { "frame", currentFrame.ToString() }
                         };
@@ -134,7 +134,7 @@ namespace AudioBreakRecorder
             {
                 // F2 writes two decimals, so a volumeFactor of 0.5 becomes "0.50". Booleans are
                 // lower-cased, so True appears as "true".
-                var meta = new System.Collections.Generic.Dictionary<string, string> {
+                var meta = new Dictionary<string, string> {
                     { "sound_def", soundDef.defName },
                     { "volume_factor", info.volumeFactor.ToString("F2") },
                     { "pitch_factor", info.pitchFactor.ToString("F2") },
@@ -170,7 +170,7 @@ namespace AudioBreakRecorder
             if (soundDef == null || !ShouldLogSound(soundDef)) return;
             try
             {
-                var meta = new System.Collections.Generic.Dictionary<string, string> {
+                var meta = new Dictionary<string, string> {
                     { "sound_def", soundDef.defName },
                     { "is_on_camera", "true" }
                 };
@@ -195,7 +195,7 @@ namespace AudioBreakRecorder
             {
                 try
                 {
-                    var meta = new System.Collections.Generic.Dictionary<string, string> {
+                    var meta = new Dictionary<string, string> {
                         { "sound_def", soundDef.defName },
                         { "volume_factor", info.volumeFactor.ToString("F2") },
                         { "pitch_factor", info.pitchFactor.ToString("F2") }
@@ -229,7 +229,7 @@ namespace AudioBreakRecorder
             if (song == null) return;
             try
             {
-                var meta = new System.Collections.Generic.Dictionary<string, string> {
+                var meta = new Dictionary<string, string> {
                     { "song_def", song.defName },
                     { "forced", forced.ToString().ToLower() },
                     { "ignore_prefs_volume", ignorePrefsVolume.ToString().ToLower() }
@@ -249,7 +249,7 @@ namespace AudioBreakRecorder
             if (song == null) return;
             try
             {
-                var meta = new System.Collections.Generic.Dictionary<string, string> {
+                var meta = new Dictionary<string, string> {
                     { "song_def", song.defName },
                     { "ignore_prefs_volume", ignorePrefsVolume.ToString().ToLower() }
                 };
