@@ -20,8 +20,8 @@ namespace AudioBreakRecorder
     {
         public static void Patch(Harmony harmony)
         {
-            // 1. Sound PlayOneShot overloads
-            // Signature 1: PlayOneShot(SoundDef soundDef, SoundInfo info)
+            // Sound PlayOneShot overloads
+            // PlayOneShot(SoundDef soundDef, SoundInfo info)
             try
             {
                 // AccessTools.Method returns null when no method matches this exact parameter
@@ -33,7 +33,7 @@ namespace AudioBreakRecorder
             }
             catch (Exception ex) { Log.Warning($"[Audio Break] Failed to patch PlayOneShot: {ex.Message}"); }
 
-            // Signature 2: PlayOneShotOnCamera(SoundDef soundDef, Map onlyThisMap)
+            // PlayOneShotOnCamera(SoundDef soundDef, Map onlyThisMap)
             try
             {
                 var mOneShotOnCam = AccessTools.Method(typeof(SoundStarter), nameof(SoundStarter.PlayOneShotOnCamera), new[] { typeof(SoundDef), typeof(Map) });
@@ -41,7 +41,7 @@ namespace AudioBreakRecorder
             }
             catch (Exception ex) { Log.Warning($"[Audio Break] Failed to patch PlayOneShotOnCamera: {ex.Message}"); }
 
-            // 2. Sustainers
+            // Sustainers
             try
             {
                 var mSpawnSustainer = AccessTools.Method(typeof(SoundStarter), nameof(SoundStarter.TrySpawnSustainer), new[] { typeof(SoundDef), typeof(SoundInfo) });
@@ -49,7 +49,7 @@ namespace AudioBreakRecorder
             }
             catch (Exception ex) { Log.Warning($"[Audio Break] Failed to patch TrySpawnSustainer: {ex.Message}"); }
 
-            // 3. Music playback
+            // Music playback
             try
             {
                 // The method is looked up by string rather than nameof, so a rename or a signature
